@@ -7,8 +7,7 @@
 # to SP2Version. Names and versions are read from src/Program.cs.
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
-const() { sed -n "s/.*static private String $1 = \"\(.*\)\";.*/\1/p" "$here/../src/Program.cs" | sed 's/\\\\/\\/g'; }
-lower() { echo "${1,,}" | tr '\\' /; }
+. "$here/constants.sh"
 dir=$(mkdir -p "$1" && cd "$1" && pwd)
 hklm=$dir/registry/LocalMachine
 value() { printf '<value name="%s" type="string">%s</value>' "$(const "$1")" "$2"; }

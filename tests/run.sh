@@ -3,8 +3,7 @@
 # folder from stubs/install.sh, and checks the message shown and the values left: xvfb-run -a bash tests/run.sh
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
-const() { sed -n "s/.*static private String $1 = \"\(.*\)\";.*/\1/p" "$here/../src/Program.cs" | sed 's/\\\\/\\/g'; }
-lower() { echo "${1,,}" | tr '\\' /; }
+. "$here/../stubs/constants.sh"
 SP1=$(const SP1Version) SP2=$(const SP2Version) raptor_path=$(const RaptorPath)
 passed=0 failed=0
 check() { # NAME EXPECTED ACTUAL
