@@ -70,7 +70,7 @@ namespace AcMapSP2RegistryFix
                 }
 
                 // If the AutoCAD key was found and SP actually needs fixing then change it.
-                if (((int)(Program.Results.first_key_found) & (int)(Program.OperationResults)) == (int)(Program.Results.first_key_found) && RaptorKey != null)
+                if ((Program.Results.first_key_found & Program.OperationResults) == Program.Results.first_key_found && RaptorKey != null)
                 {
                     ChangeReleasekey(RaptorKey);
                 }
@@ -95,8 +95,8 @@ namespace AcMapSP2RegistryFix
                 }
 
                 // Update the AcMapInstall key
-                if (((int)(Program.Results.second_key_found) & (int)(Program.OperationResults)) == (int)(Program.Results.second_key_found) &&
-                    ((int)(Program.Results.first_key_changed) & (int)(Program.OperationResults)) == (int)(Program.Results.first_key_changed) &&
+                if ((Program.Results.second_key_found & Program.OperationResults) == Program.Results.second_key_found &&
+                    (Program.Results.first_key_changed & Program.OperationResults) == Program.Results.first_key_changed &&
                     Program.SP1Version == InstallKey.GetValue(Program.DisplayVersionValueName).ToString())
                 {
                     // Same ordering as the Release update: the required bit is set before the
@@ -112,18 +112,18 @@ namespace AcMapSP2RegistryFix
 
             // Display the appropriate diagnostic message.
 
-            if (((int)(Program.Results.first_key_changed) & (int)(Program.OperationResults)) == (int)(Program.Results.first_key_changed))
+            if ((Program.Results.first_key_changed & Program.OperationResults) == Program.Results.first_key_changed)
             {
                 MessageBox.Show("Hotfix successfully applied.", Program.MessageBoxCaption, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            else if (((int)(Program.Results.first_key_changerequired) & (int)(Program.OperationResults)) == (int)(Program.Results.first_key_changerequired) &&
-                (((int)(Program.Results.first_key_changed) & (int)(Program.OperationResults)) != (int)(Program.Results.first_key_changed)))
+            else if ((Program.Results.first_key_changerequired & Program.OperationResults) == Program.Results.first_key_changerequired &&
+                ((Program.Results.first_key_changed & Program.OperationResults) != Program.Results.first_key_changed))
             {
                 MessageBox.Show("Hotfix could not be applied.", Program.MessageBoxCaption, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            else if (((int)(Program.Results.first_key_found) & (int)(Program.OperationResults)) == (int)(Program.Results.first_key_found))
+            else if ((Program.Results.first_key_found & Program.OperationResults) == Program.Results.first_key_found)
             {
                 MessageBox.Show("Hotfix not required.", Program.MessageBoxCaption, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
