@@ -57,14 +57,14 @@ namespace AcMapSP2RegistryFix
                 }
 
                 // Get all of the subkeys in the AutoCAD key.
-                foreach (string countSubKey in RaptorKey.GetSubKeyNames())
+                foreach (string subKeyName in RaptorKey.GetSubKeyNames())
                 {
                     // If we find the key with the correct product code at the start of the name then use this as the
                     // root for all subsequent operations.
-                    if (String.Compare(countSubKey, 0, Program.RaptorMapProductCode, 0, Program.RaptorMapProductCode.Length) == 0)
+                    if (String.Compare(subKeyName, 0, Program.RaptorMapProductCode, 0, Program.RaptorMapProductCode.Length) == 0)
                     {
                         OperationResults = Program.OperationResults | Program.Results.first_key_found;
-                        RaptorKey = RaptorKey.OpenSubKey(countSubKey, true);
+                        RaptorKey = RaptorKey.OpenSubKey(subKeyName, true);
                         break;
                     }
                 }
